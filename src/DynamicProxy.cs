@@ -181,7 +181,7 @@ namespace PELTANIX.Service.Extensions
                     {
                         //If SAML then create client service with token
 
-                        _client = _channel.CreateChannelWithIssuedToken(SAMLToken);
+                        _client = CreateChannelWithIssuedToken();
 
                     }
                 }
@@ -190,6 +190,14 @@ namespace PELTANIX.Service.Extensions
         }
 
         #endregion
+
+
+        // Kept apart from Client so that a runtime without CreateChannelWithIssuedToken (Mono)
+        // can still compile Client and fails only on the SAML path.
+        private TServiceContract CreateChannelWithIssuedToken()
+        {
+            return _channel.CreateChannelWithIssuedToken(SAMLToken);
+        }
 
 
         #region Dispose Implementation

@@ -304,7 +304,10 @@ namespace PELTANIX.Service.Extensions
 
             request = messageBuffer.CreateMessage();
 
-            var body = messageBuffer.CreateMessage().GetReaderAtBodyContents().ReadOuterXml();
+            var reader = messageBuffer.CreateMessage().GetReaderAtBodyContents();
+            // Some runtimes (Mono) hand the reader back before its first node.
+            reader.MoveToContent();
+            var body = reader.ReadOuterXml();
             return body;
         }
 
@@ -341,9 +344,9 @@ namespace PELTANIX.Service.Extensions
 
                 // Copies service-level settings onto the method element when it has none; this
                 // changes the cached document, so the copy happens once and stays.
-                if (el.Attribute("loggerkey") != null && serviceMethodElement.Attribute("loggerkey") == null)
+                if (el.Attribute("loggerKey") != null && serviceMethodElement.Attribute("loggerKey") == null)
                 {
-                    serviceMethodElement.SetAttributeValue("loggerkey", el.Attribute("loggerkey").Value);
+                    serviceMethodElement.SetAttributeValue("loggerKey", el.Attribute("loggerKey").Value);
                 }
 
                 if (el.Attribute("logRequest") != null && serviceMethodElement.Attribute("logRequest") == null)
