@@ -26,9 +26,10 @@ site=$(sed -n 's/.*listen \(.*\);/\1/p' nginx.conf)
 if [ -f run/fastcgi.pid ]; then kill "$(cat run/fastcgi.pid)" 2>/dev/null || true; fi
 if [ -f run/nginx.pid ]; then kill "$(cat run/nginx.pid)" 2>/dev/null || true; sleep 1; fi
 cd Service
-MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$here/Service/" /socket=tcp:"$fastcgi" > ../run/fastcgi.log 2>&1 &
+nohup fastcgi-mono-server4 /applications=/:"$here/Service/" /socket=tcp:"$fastcgi" > ../run/fastcgi.log 2>&1 &
 echo $! > ../run/fastcgi.pid
 cd ..
+for try in $(seq 60); do (echo > "/dev/tcp/${fastcgi/://}") 2> /dev/null && break; sleep 1; done
 nginx -p "$here/" -c nginx.conf
 
 echo "The example service answers at http://$site/Greeter.svc (user greeter, password greeter-password)."
