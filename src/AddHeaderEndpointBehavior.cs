@@ -12,7 +12,7 @@ namespace PELTANIX.Service.Extensions
 
     /// <summary>
     /// Config element that lets the header endpoint behaviour be attached from configuration; the
-    /// behaviour it creates has no header dictionary set.
+    /// behaviour it creates starts with an empty header dictionary.
     /// </summary>
     public class AddHeaderBehaviorExtensionElement : BehaviorExtensionElement
     {
@@ -33,7 +33,7 @@ namespace PELTANIX.Service.Extensions
     /// </summary>
     public class AddHeaderEndpointBehavior : IEndpointBehavior
     {
-        public AddHeaderEndpointBehavior() { }
+        public AddHeaderEndpointBehavior() { MessageHeaderValues = new Dictionary<string, string>(); }
 
         /// <summary>
         /// The dictionary is held by reference, so entries added to it later still reach the

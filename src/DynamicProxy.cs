@@ -51,8 +51,7 @@ namespace PELTANIX.Service.Extensions
         /// <param name="endpointURL">The endpoint URL.</param>
         public DynamicProxy(string endpointConfigurationName, string endpointURL)
         {
-            // A null endpointURL here makes the Length check in Client throw, because only an
-            // empty string selects the config address.
+            // A null or empty endpointURL selects the config address.
             EndpointName = endpointConfigurationName;
             _endpointURL = endpointURL;
             SAMLToken = null;
@@ -139,7 +138,7 @@ namespace PELTANIX.Service.Extensions
                     if (EndpointName == null) throw new NotSupportedException("Endpoint name must be set prior to use!");
 
                     //Create channel
-                    if (_endpointURL.Length == 0)
+                    if (string.IsNullOrEmpty(_endpointURL))
                         _channel = new ChannelFactory<TServiceContract>(EndpointName);
                     else
                         _channel = new ChannelFactory<TServiceContract>(EndpointName, new EndpointAddress(_endpointURL));

@@ -66,6 +66,10 @@ namespace PELTANIX.Service.Extensions.Tests
             {
                 Assert.Equal("/b -", proxy.Client.Echo("none"));
             }
+            using (var proxy = new DynamicProxy<IProbe>("IProbe", null))
+            {
+                Assert.Equal("/a -", proxy.Client.Echo("none"));
+            }
         }
 
         [Fact]
@@ -75,6 +79,11 @@ namespace PELTANIX.Service.Extensions.Tests
             {
                 proxy.MessageHeaderValues["TENANTCODE"] = "T1";
                 Assert.Equal("/a T1", proxy.Client.Echo("TENANTCODE"));
+            }
+            // The header behaviour attached through its config element.
+            using (var proxy = new DynamicProxy<IProbe>("IProbeWithHeaderBehavior", string.Empty))
+            {
+                Assert.Equal("/a -", proxy.Client.Echo("none"));
             }
         }
 
