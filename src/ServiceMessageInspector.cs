@@ -27,6 +27,9 @@ namespace PELTANIX.Service.Extensions
 
         internal const string PERFORMANCE_LOGGING_CACHE_KEY = "PERFORMANCE_LOGGING_CACHE_KEY";
 
+        // Replies that finish together write the daily file one at a time.
+        private static readonly object LogFileLock = new object();
+
         #endregion
 
         public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
@@ -190,18 +193,21 @@ namespace PELTANIX.Service.Extensions
                                                 messageResult.AppendLine(string.Format("RESPONSE: {0}", GetMessageBody(ref reply)));
                                             }
 
-                                            if (!loggerFile.Exists)
+                                            lock (LogFileLock)
                                             {
-                                                using (StreamWriter loggerStreamWriter = loggerFile.CreateText())
+                                                if (!loggerFile.Exists)
                                                 {
-                                                    loggerStreamWriter.WriteLine(messageResult.ToString());
+                                                    using (StreamWriter loggerStreamWriter = loggerFile.CreateText())
+                                                    {
+                                                        loggerStreamWriter.WriteLine(messageResult.ToString());
+                                                    }
                                                 }
-                                            }
-                                            else
-                                            {
-                                                using (var loggerStreamWriter = loggerFile.AppendText())
+                                                else
                                                 {
-                                                    loggerStreamWriter.WriteLine(messageResult.ToString());
+                                                    using (var loggerStreamWriter = loggerFile.AppendText())
+                                                    {
+                                                        loggerStreamWriter.WriteLine(messageResult.ToString());
+                                                    }
                                                 }
                                             }
 
@@ -264,9 +270,7 @@ namespace PELTANIX.Service.Extensions
                         {
                             var watch = sate.Item5;
                             watch.Stop();
-                            // ElapsedTicks are raw Stopwatch ticks, not DateTime ticks; they match
-                            // only when Stopwatch.Frequency is 10,000,000.
-                            var ts = new DateTime(watch.ElapsedTicks);
+                            var ts = new DateTime(watch.Elapsed.Ticks);
 
                             headerIndex = OperationContext.Current.IncomingMessageHeaders.FindHeader("__PerformanceLoggingGUID", string.Empty);
                             // A caller-supplied GUID ties this timing to the caller's own record;
@@ -343,20 +347,24 @@ namespace PELTANIX.Service.Extensions
                 }
 
                 // Copies service-level settings onto the method element when it has none; this
-                // changes the cached document, so the copy happens once and stays.
-                if (el.Attribute("loggerKey") != null && serviceMethodElement.Attribute("loggerKey") == null)
+                // changes the cached document, so the copy happens once and stays, one thread at a
+                // time.
+                lock (xdoc)
                 {
-                    serviceMethodElement.SetAttributeValue("loggerKey", el.Attribute("loggerKey").Value);
-                }
+                    if (el.Attribute("loggerKey") != null && serviceMethodElement.Attribute("loggerKey") == null)
+                    {
+                        serviceMethodElement.SetAttributeValue("loggerKey", el.Attribute("loggerKey").Value);
+                    }
 
-                if (el.Attribute("logRequest") != null && serviceMethodElement.Attribute("logRequest") == null)
-                {
-                    serviceMethodElement.SetAttributeValue("logRequest", el.Attribute("logRequest").Value);
-                }
+                    if (el.Attribute("logRequest") != null && serviceMethodElement.Attribute("logRequest") == null)
+                    {
+                        serviceMethodElement.SetAttributeValue("logRequest", el.Attribute("logRequest").Value);
+                    }
 
-                if (el.Attribute("logResponse") != null && serviceMethodElement.Attribute("logResponse") == null)
-                {
-                    serviceMethodElement.SetAttributeValue("logResponse", el.Attribute("logResponse").Value);
+                    if (el.Attribute("logResponse") != null && serviceMethodElement.Attribute("logResponse") == null)
+                    {
+                        serviceMethodElement.SetAttributeValue("logResponse", el.Attribute("logResponse").Value);
+                    }
                 }
 
                 return serviceMethodElement;
@@ -385,15 +393,15 @@ namespace PELTANIX.Service.Extensions
 
         private bool IsPerformanceLoggingEnabled(string module, string appInstanceKey)
         {
-            // The flag is cached for one hour per process for all tenants; whichever tenant first
-            // misses the cache decides the value for everyone.
+            // The flag is cached for one hour per process and tenant.
             ObjectCache cache = MemoryCache.Default;
+            string cacheKey = PERFORMANCE_LOGGING_CACHE_KEY + "_" + appInstanceKey;
             
             bool isPerformanceLoggingEnabled = false;
             
-            if (cache.Contains(PERFORMANCE_LOGGING_CACHE_KEY))
+            if (cache.Contains(cacheKey))
             {
-                isPerformanceLoggingEnabled = (bool)cache[PERFORMANCE_LOGGING_CACHE_KEY];
+                isPerformanceLoggingEnabled = (bool)cache[cacheKey];
             }
             else
             {
@@ -401,7 +409,7 @@ namespace PELTANIX.Service.Extensions
 
                 var policy = new CacheItemPolicy();
                 policy.AbsoluteExpiration = (DateTime.Now.AddHours(1));
-                cache.Add(PERFORMANCE_LOGGING_CACHE_KEY, isPerformanceLoggingEnabled, policy);
+                cache.Add(cacheKey, isPerformanceLoggingEnabled, policy);
             }
             
             return isPerformanceLoggingEnabled;
