@@ -125,12 +125,12 @@ namespace PELTANIX.Service.Extensions
                 {
                     // A state that is not this Tuple type makes this null, and the dereference
                     // below is caught and logged.
-                    Tuple<string, DateTime, XElement, XElement, Stopwatch> sate = correlationState as Tuple<string, DateTime, XElement, XElement, Stopwatch>;
+                    Tuple<string, DateTime, XElement, XElement, Stopwatch> state = correlationState as Tuple<string, DateTime, XElement, XElement, Stopwatch>;
 
                     // Logging is turned off only by an explicit value of "0"; a missing attribute
                     // means log.
-                    bool isNotLogRequest = sate.Item3 != null && sate.Item3.Attribute("logRequest") != null && sate.Item3.Attribute("logRequest").Value == "0";
-                    bool isNotLogResponse = sate.Item3 != null && sate.Item3.Attribute("logResponse") != null && sate.Item3.Attribute("logResponse").Value == "0";
+                    bool isNotLogRequest = state.Item3 != null && state.Item3.Attribute("logRequest") != null && state.Item3.Attribute("logRequest").Value == "0";
+                    bool isNotLogResponse = state.Item3 != null && state.Item3.Attribute("logResponse") != null && state.Item3.Attribute("logResponse").Value == "0";
 
                     int headerIndex = OperationContext.Current.IncomingMessageHeaders.FindHeader("TENANTCODE", string.Empty);
                     string tenantCode = headerIndex >= 0 ? OperationContext.Current.IncomingMessageHeaders.GetHeader<string>(headerIndex) : string.Empty;
@@ -143,13 +143,13 @@ namespace PELTANIX.Service.Extensions
 
                     if (!isNotLogRequest || !isNotLogResponse)
                     {
-                        if (sate.Item4 != null)
+                        if (state.Item4 != null)
                         {
-                            string loggerkey = sate.Item3.Attribute("loggerKey") != null ? sate.Item3.Attribute("loggerKey").Value : string.Empty;
+                            string loggerkey = state.Item3.Attribute("loggerKey") != null ? state.Item3.Attribute("loggerKey").Value : string.Empty;
 
                             // A logger applies when it has no key, a key of "*", or a
                             // comma-separated key list that contains the method's loggerKey.
-                            var loggers = (sate.Item4.Elements("logger").Where(x => x.Attribute("key") == null || (x.Attribute("key") != null && (x.Attribute("key").Value == "*" || x.Attribute("key").Value.Split(new char[] { ',' }).Contains<string>(loggerkey))))).ToList<XElement>();
+                            var loggers = (state.Item4.Elements("logger").Where(x => x.Attribute("key") == null || (x.Attribute("key") != null && (x.Attribute("key").Value == "*" || x.Attribute("key").Value.Split(new char[] { ',' }).Contains<string>(loggerkey))))).ToList<XElement>();
                             if (loggers == null) { return; }
                             foreach (XElement el in loggers)
                             {
@@ -172,9 +172,9 @@ namespace PELTANIX.Service.Extensions
                                             messageResult.AppendLine(string.Format("SERVICECONTRACTNAME: {0}", serviceMethod[serviceMethod.Length - 2]));
                                             messageResult.AppendLine(string.Format("CLIENTIPADDRESS: {0}", remoteEndpoint != null ? remoteEndpoint.Address : string.Empty));
                                             messageResult.AppendLine(string.Format("STATE: {0}", reply.IsFault ? "Faulted" : "Closed"));
-                                            messageResult.AppendLine(string.Format("STARTTIME: {0}", string.Format("{0} {1}:{2}:{3}:{4}", sate.Item2.ToString("MM/dd/yyyy"), sate.Item2.Hour, sate.Item2.Minute, sate.Item2.Second, sate.Item2.Millisecond)));
+                                            messageResult.AppendLine(string.Format("STARTTIME: {0}", string.Format("{0} {1}:{2}:{3}:{4}", state.Item2.ToString("MM/dd/yyyy"), state.Item2.Hour, state.Item2.Minute, state.Item2.Second, state.Item2.Millisecond)));
                                             messageResult.AppendLine(string.Format("ENDTIME: {0}", string.Format("{0} {1}:{2}:{3}:{4}", DateTime.Now.ToString("MM/dd/yyyy"), DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, DateTime.Now.Millisecond)));
-                                            var ts = DateTime.Now - sate.Item2;
+                                            var ts = DateTime.Now - state.Item2;
                                             // Every field is a separate total, not
                                             // hours:minutes:seconds; 1.5 seconds prints as about
                                             // 0.0004:0.025:1.5:1500.
@@ -182,7 +182,7 @@ namespace PELTANIX.Service.Extensions
 
                                             if (!isNotLogRequest)
                                             {
-                                                messageResult.AppendLine(string.Format("REQUEST: {0}", sate.Item1));
+                                                messageResult.AppendLine(string.Format("REQUEST: {0}", state.Item1));
                                             }
 
                                             if (!isNotLogResponse)
@@ -225,14 +225,13 @@ namespace PELTANIX.Service.Extensions
                                             _tracksource.Element(cs + "SERVICEMETHODNAME").Value = serviceMethod[serviceMethod.Length - 1];
                                             _tracksource.Element(cs + "SERVICECONTRACTNAME").Value = serviceMethod[serviceMethod.Length - 2];
 
-                                            var _el = _tracksource.Element(cs + "ENDPOINTCLIENTIPADDRESS");
-                                            _el.Value = remoteEndpoint != null ? remoteEndpoint.Address : string.Empty;
+                                            _tracksource.Element(cs + "ENDPOINTCLIENTIPADDRESS").Value = remoteEndpoint != null ? remoteEndpoint.Address : string.Empty;
 
                                             _tracksource.Element(cs + "STATE").Value = reply.IsFault ? "Faulted" : "Closed";
 
                                             if (!isNotLogRequest)
                                             {
-                                                _tracksource.Element(cs + "REQUEST").Value = sate.Item1;
+                                                _tracksource.Element(cs + "REQUEST").Value = state.Item1;
                                             }
 
                                             if (!isNotLogResponse)
@@ -240,7 +239,7 @@ namespace PELTANIX.Service.Extensions
                                                 _tracksource.Element(cs + "RESPONSE").Value = GetMessageBody(ref reply);
                                             }
 
-                                            _tracksource.Element(cs + "STARTTIME").Value = string.Format("{0} {1}:{2}:{3}:{4}", sate.Item2.ToString("MM/dd/yyyy"), sate.Item2.Hour, sate.Item2.Minute, sate.Item2.Second, sate.Item2.Millisecond);
+                                            _tracksource.Element(cs + "STARTTIME").Value = string.Format("{0} {1}:{2}:{3}:{4}", state.Item2.ToString("MM/dd/yyyy"), state.Item2.Hour, state.Item2.Minute, state.Item2.Second, state.Item2.Millisecond);
                                             _tracksource.Element(cs + "ENDTIME").Value = string.Format("{0} {1}:{2}:{3}:{4}", DateTime.Now.ToString("MM/dd/yyyy"), DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, DateTime.Now.Millisecond);
 
 
@@ -259,16 +258,16 @@ namespace PELTANIX.Service.Extensions
                         // logging them does not recurse.
                         if (serviceMethod != null && serviceMethod.Length > 0 && (serviceMethod.Contains<string>("LogPerformanceMetrics") || serviceMethod.Contains<string>("IsPerformanceLoggingEnabled")))
                         {
-                            if (sate != null && sate.Item5 != null)
+                            if (state != null && state.Item5 != null)
                             {
-                                sate.Item5.Stop();
+                                state.Item5.Stop();
                             }
                             return;
                         }
 
-                        if (sate != null && sate.Item5 != null)
+                        if (state != null && state.Item5 != null)
                         {
-                            var watch = sate.Item5;
+                            var watch = state.Item5;
                             watch.Stop();
                             var ts = new DateTime(watch.Elapsed.Ticks);
 
@@ -311,8 +310,7 @@ namespace PELTANIX.Service.Extensions
             var reader = messageBuffer.CreateMessage().GetReaderAtBodyContents();
             // Some runtimes (Mono) hand the reader back before its first node.
             reader.MoveToContent();
-            var body = reader.ReadOuterXml();
-            return body;
+            return reader.ReadOuterXml();
         }
 
         private bool IsMatchRegex(string str, string pat)
@@ -331,14 +329,12 @@ namespace PELTANIX.Service.Extensions
             serviceName = serviceName.Substring(serviceName.LastIndexOf("/") + 1);
             // Services and methods are matched in document order; the first match wins.
             var el = (from x in xdoc.Root.Element("services").Elements("service")
-                      let attName = x.Attribute("name").Value
                       where IsMatchRegex(serviceName.Substring(0, serviceName.IndexOf(".") + 1), x.Attribute("name").Value)
                       select x).FirstOrDefault<XElement>();
 
             if (el != null)
             {
                 var serviceMethodElement = (from x in el.Element("serviceMethods").Elements("serviceMethod")
-                                            let attName = x.Attribute("name").Value
                                             where IsMatchRegex(serviceMethodName, x.Attribute("name").Value)
                                             select x).FirstOrDefault<XElement>();
                 if (serviceMethodElement == null)
